@@ -47,6 +47,7 @@ namespace UnityEngine
         private void Attach(Component c)
         {
             c.gameObject = this;
+            c.name = name;
             components.Add(c);
         }
 
