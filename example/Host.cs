@@ -343,9 +343,13 @@ namespace Example
                 float runX = 0f;
                 Action flush = () =>
                 {
-                    if (run.Length > 0 && run.ToString().Trim().Length > 0)
-                        sb.AppendFormat(IC, "<text x=\"{0:0.#}\" y=\"{1:0.#}\" textLength=\"{2:0.#}\" lengthAdjust=\"spacingAndGlyphs\" font-family=\"monospace\" font-size=\"{3:0.#}\" fill=\"{4}\" xml:space=\"preserve\">{5}</text>\n",
-                            runX, y, run.Length * (half ? cw / 2 : cw), ch * 0.8f, Rgb(color), System.Security.SecurityElement.Escape(run.ToString()));
+                    string t = run.ToString(), trimmed = t.Trim();
+                    float w = half ? cw / 2 : cw;
+                    if (trimmed.Length > 0)
+                        // a half-width run is drawn at full width in a space squeezed to half
+                        sb.AppendFormat(IC, "<text x=\"{0:0.#}\" y=\"{1:0.#}\" textLength=\"{2:0.#}\" lengthAdjust=\"spacingAndGlyphs\"{3} font-family=\"monospace\" font-size=\"{4:0.#}\" fill=\"{5}\" xml:space=\"preserve\">{6}</text>\n",
+                            (runX + (t.Length - t.TrimStart().Length) * w) * (half ? 2 : 1), y, trimmed.Length * cw,
+                            half ? " transform=\"scale(0.5 1)\"" : string.Empty, Mathf.Min(ch * 0.8f, cw / 0.6f), Rgb(color), System.Security.SecurityElement.Escape(trimmed));
                     run.Clear();
                     runX = x;
                 };

@@ -94,3 +94,32 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    public static class Screens
+    {
+        /// <summary>The monitor's screen texture, as the background handler drew it.</summary>
+        public static UnityEngine.RenderTexture Texture(Run r)
+        {
+            return (UnityEngine.RenderTexture)typeof(JSI.RasterPropMonitor)
+                .GetField("screenTexture", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(r.Host.Monitor);
+        }
+
+        /// <summary>Whether a segment of that colour has an end within <paramref name="within"/> px of (x, y).</summary>
+        public static bool DrawnNear(Run r, float x, float y, string rgba, float within = 15f)
+        {
+            foreach (UnityEngine.RenderTexture.Segment s in Texture(r).segments)
+            {
+                if (UnityEngine.ColorUtility.ToHtmlStringRGBA(s.color) != rgba) continue;
+                if (Near(s.a, x, y, within) || Near(s.b, x, y, within)) return true;
+            }
+            return false;
+        }
+
+        private static bool Near(UnityEngine.Vector2 p, float x, float y, float within)
+        {
+            return (p - new UnityEngine.Vector2(x, y)).magnitude <= within;
+        }
+    }
+}
