@@ -11,8 +11,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The example's setup on a copy of example/KSP (with an optional extra cfg, prop and
-    /// scenario text); the console (log lines and audio plays) is captured.
+    /// The example's setup on a copy of example/KSP (with an optional extra cfg, prop, scenario
+    /// text and an empty file); the console (log lines and audio plays) is captured.
     /// </summary>
     public sealed class Run
     {
@@ -30,7 +30,7 @@ namespace Tests
             }
         }
 
-        public Run(string extraCfg = null, string scenario = null, Func<string, string> prop = null)
+        public Run(string extraCfg = null, string scenario = null, Func<string, string> prop = null, string file = null)
         {
             Root = Path.Combine(Path.GetTempPath(), "bdarpm-" + Guid.NewGuid().ToString("N"));
             foreach (string f in Directory.GetFiles(Path.Combine(Repo, "example", "KSP", "GameData"), "*", SearchOption.AllDirectories))
@@ -42,6 +42,7 @@ namespace Tests
                 File.WriteAllText(to, prop != null && f.EndsWith(".cfg") ? prop(text) : text);
             }
             if (extraCfg != null) File.WriteAllText(Path.Combine(Root, "GameData", "extra.cfg"), extraCfg);
+            if (file != null) File.WriteAllText(Path.Combine(Root, "GameData", file), string.Empty);
             string scenarioPath = Path.Combine(Repo, "example", "scenario.cfg");
             if (scenario != null) File.WriteAllText(scenarioPath = Path.Combine(Root, "scenario.cfg"), scenario);
             ResetStatics();
