@@ -73,7 +73,7 @@ namespace Tests
             r.Do("set Falcon MissileFire guardMode true");
             Assert.DoesNotContain("BDArmoryCommandRPM_", r.Do("camera IVA", "frames 80"));
             string o = r.Do("click button_D", "click buttonR1", "frames 2", "keydown 6", "frames 10");
-            Assert.Contains("AUDIO loop BDArmoryCommandRPM_servo", o);
+            Assert.Contains("AUDIO level BDArmoryCommandRPM_servo 0.28", o);
             Assert.Contains("AUDIO play BDArmoryCommandRPM_zoom 0.56", r.Do("keyup 6", "key 8", "frames 2"));
         }
 
@@ -138,10 +138,6 @@ namespace Tests
             Assert.Equal(new[] { 1f, 2f, 3f }, SoundLib.Concat(new[] { 1f }, new[] { 2f, 3f }));
             Assert.Equal(4 * 13230, SoundLib.Warble(500f, 600f, 0.3f, 1f).Length);
             Assert.All(SoundLib.Speaker(SoundLib.Tone(300f, 0.05f, 5f), 2f, 0.9f), s => Assert.InRange(s, -0.9f, 0.9f));
-            UnityEngine.AudioClip clip = SoundLib.Make("x", new[] { 0.5f, 0.25f }, speaker: false);
-            float[] back = new float[2];
-            clip.GetData(back, 0);
-            Assert.Equal(new[] { 0.5f, 0.25f }, back);
             Assert.Equal(SoundLib.Rate, SoundLib.ServoLoop().Length);
         }
     }

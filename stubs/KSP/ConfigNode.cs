@@ -117,14 +117,6 @@ public class ConfigNode
         return true;
     }
 
-    public bool TryGetValue(string key, ref double value)
-    {
-        double v;
-        if (!double.TryParse(GetValue(key), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return false;
-        value = v;
-        return true;
-    }
-
     /// <summary>"r,g,b" or "r,g,b,a" in 0-255; throws on anything else.</summary>
     public static Color32 ParseColor32(string s)
     {

@@ -11,10 +11,8 @@ using UnityEngine;
 public class KSPField : Attribute
 {
     public bool guiActive;
-    public bool isPersistant;
     public string guiName;
     public string guiFormat;
-    public string guiUnits;
 }
 
 [Flags]
@@ -127,7 +125,7 @@ public class BaseFieldList
     }
 }
 
-public enum KSPActionGroup { None = 0, Stage = 1, Gear = 2, Light = 4, RCS = 8, SAS = 16, Brakes = 32, Abort = 64 }
+public enum KSPActionGroup { None = 0 }
 public enum KSPActionType { Activate, Deactivate }
 
 public class KSPActionParam
@@ -142,9 +140,6 @@ namespace KSP.Localization
     /// <summary>The game's texts are not localised here: a text is returned as it is.</summary>
     public static class Localizer
     {
-        public static string Format(string template, params object[] args)
-        {
-            return args.Length == 0 ? template : string.Format(CultureInfo.InvariantCulture, template, args);
-        }
+        public static string Format(string template) { return template; }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's audio (UnityEngine.AudioModule). Nothing is heard: a clip keeps its
-// samples, and every play of a source is written to the console with the clip's name and
-// level (or that the source is muted), so what the cockpit would hear can be read.
+// samples, and every play of a source (and a change of level while it plays) is written to the
+// console with the clip's name and level, or that the source is muted, so what the cockpit would
+// hear can be read.
 using System;
 
 namespace UnityEngine
@@ -26,20 +27,12 @@ namespace UnityEngine
             Array.Copy(source, 0, data, offsetSamples * channels, n);
             return true;
         }
-
-        public bool GetData(float[] target, int offsetSamples)
-        {
-            int n = Math.Min(target.Length, data.Length - offsetSamples * channels);
-            if (n <= 0) return false;
-            Array.Copy(data, offsetSamples * channels, target, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f;
+        private float level = 1f;
         public bool mute;
         public bool loop;
         public bool playOnAwake = true;
@@ -48,6 +41,18 @@ namespace UnityEngine
         public bool bypassListenerEffects;
         private bool playing;
         private float endTime;
+
+        /// <summary>A change while the source plays is reported too, as it changes what is heard.</summary>
+        public float volume
+        {
+            get { return level; }
+            set
+            {
+                bool changed = Math.Abs(value - level) > 0.005f;
+                level = value;
+                if (changed && isPlaying) Report(clip, level, "level");
+            }
+        }
 
         public bool isPlaying
         {
