@@ -229,10 +229,10 @@ namespace Example
             switch (w[0])
             {
                 case "frames": Frames(int.Parse(arg, IC)); break;
-                case "click": Button(arg).OnMouseDown(); Button(arg).OnMouseUp(); break;
+                case "click": { JSI.SmarterButton b = Button(arg); b.OnMouseDown(); b.OnMouseUp(); break; }
                 case "press": Button(arg).OnMouseDown(); break;
                 case "release": Button(arg).OnMouseUp(); break;
-                case "key": GlobalButton(arg).OnMouseDown(); GlobalButton(arg).OnMouseUp(); break;
+                case "key": { JSI.SmarterButton b = GlobalButton(arg); b.OnMouseDown(); b.OnMouseUp(); break; }
                 case "keydown": GlobalButton(arg).OnMouseDown(); break;
                 case "keyup": GlobalButton(arg).OnMouseUp(); break;
                 case "camera":
@@ -300,10 +300,9 @@ namespace Example
             IEnumerable fonts = Private(Private(Monitor, "textRenderer"), "fontRenderer") as IEnumerable;
             if (fonts != null) foreach (object f in fonts) sb.Append(((Texture2D)Private(f, "fontTexture")).filterMode).Append(';');
             Vessel own = FlightGlobals.ActiveVessel;
-            RadarWarningReceiver rwr = own != null ? RadarWarningReceiver.On(own) : null;
+            RadarWarningReceiver rwr = own != null ? own.FindPartModuleImplementing<RadarWarningReceiver>() : null;
             AudioSource rwrAudio = Private(rwr, "audioSource") as AudioSource;
-            MissileFire wm = null;
-            if (own != null) foreach (Part p in own.parts) if (wm == null) wm = p.FindModuleImplementing<MissileFire>();
+            MissileFire wm = own != null ? own.FindPartModuleImplementing<MissileFire>() : null;
             sb.Append(" rwrMuted=").Append(rwrAudio != null ? rwrAudio.mute.ToString() : "-");
             sb.Append(" warningMuted=").Append(wm != null && wm.warningAudioSource != null ? wm.warningAudioSource.mute.ToString() : "-");
             return sb.ToString();

@@ -84,15 +84,7 @@ namespace Tests
             return Regex.Replace(s ?? string.Empty, @"\[(#[0-9A-F]{8}|/?hw|font\d)\]", string.Empty).Replace("[[]", "[").Replace("\r", string.Empty);
         }
 
-        public T Module<T>(string vessel) where T : class
-        {
-            foreach (Part p in Host.FindVessel(vessel).parts)
-            {
-                T m = p.FindModuleImplementing<T>();
-                if (m != null) return m;
-            }
-            return null;
-        }
+        public T Module<T>(string vessel) where T : class { return Host.FindVessel(vessel).FindPartModuleImplementing<T>(); }
     }
 }
 

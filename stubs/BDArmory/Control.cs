@@ -88,12 +88,7 @@ namespace BDArmory.Control
             {
                 IBDWeapon w = selectedWeapon;
                 if (w == null || vessel == null) return null;
-                foreach (Part p in vessel.parts)
-                    foreach (PartModule m in p.Modules)
-                    {
-                        MissileBase mb = m as MissileBase;
-                        if (mb != null && !mb.HasFired && mb.GetShortName() == w.GetShortName()) return mb;
-                    }
+                foreach (MissileBase mb in MissileBase.Unfired(vessel, w.GetShortName())) return mb;
                 return null;
             }
         }

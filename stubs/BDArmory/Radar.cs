@@ -29,8 +29,7 @@ namespace BDArmory.Radar
             signalType = RadarWarningReceiver.RWRThreatTypes.None;
             velocity = v.srf_velocity;
             worldPos = v.CoM;
-            MissileFire wm = null;
-            foreach (Part p in v.parts) if (wm == null) wm = p.FindModuleImplementing<MissileFire>();
+            MissileFire wm = v.FindPartModuleImplementing<MissileFire>();
             Team = wm != null ? wm.Team : null;
             targetInfo = TargetInfo.For(v);
         }
@@ -98,7 +97,7 @@ namespace BDArmory.Radar
                 Vector3 offset = v.CoM - vessel.CoM;
                 if (offset.magnitude > radarRange || !InAzimuth(offset)) continue;
                 own.AddRadarContact(v);
-                RadarWarningReceiver rwr = RadarWarningReceiver.On(v);
+                RadarWarningReceiver rwr = v.FindPartModuleImplementing<RadarWarningReceiver>();
                 if (rwr != null)
                     rwr.ReceivePing(vessel, vessel.CoM, own.IsLocked(v) ? RadarWarningReceiver.RWRThreatTypes.MissileLock : rwrThreatType);
             }
@@ -266,16 +265,6 @@ namespace BDArmory.Radar
         private readonly float[] pingTimes = new float[16];
         private AudioSource audioSource;
         private AudioClip pingClip;
-
-        public static RadarWarningReceiver On(Vessel v)
-        {
-            foreach (Part p in v.parts)
-            {
-                RadarWarningReceiver r = p.FindModuleImplementing<RadarWarningReceiver>();
-                if (r != null) return r;
-            }
-            return null;
-        }
 
         void Start()
         {

@@ -32,14 +32,7 @@ namespace BDArmory.Targeting
         public Vessel Vessel { get { return GetComponent<Vessel>(); } }
 
         /// <summary>A vessel that carries a missile module is a missile.</summary>
-        public bool isMissile
-        {
-            get
-            {
-                foreach (Part p in Vessel.parts) if (p.FindModuleImplementing<MissileBase>() != null) return true;
-                return false;
-            }
-        }
+        public bool isMissile { get { return Vessel.FindPartModuleImplementing<MissileBase>() != null; } }
 
         public static TargetInfo For(Vessel v)
         {
@@ -204,20 +197,10 @@ namespace BDArmory.Targeting
         public void SlaveTurrets() { slaveTurrets = true; }
         public void UnslaveTurrets() { slaveTurrets = false; }
 
-        private MissileFire WeaponManager()
-        {
-            foreach (Part p in vessel.parts)
-            {
-                MissileFire wm = p.FindModuleImplementing<MissileFire>();
-                if (wm != null) return wm;
-            }
-            return null;
-        }
-
         /// <summary>A GPS point at the locked ground point, added to the team's list.</summary>
         public void SendGPS()
         {
-            MissileFire wm = WeaponManager();
+            MissileFire wm = vessel.FindPartModuleImplementing<MissileFire>();
             if (!groundStabilized || wm == null) return;
             string pointName = lockedVessel != null ? lockedVessel.vesselName : "Target";
             BDATargetManager.GPSTargetList(wm.Team).Add(new GPSTargetInfo(bodyRelativeGTP, pointName, lockedVessel));
@@ -227,7 +210,7 @@ namespace BDArmory.Targeting
         /// <summary>Turns the view onto the weapon manager's designated GPS point and locks it.</summary>
         public void PointToGPSTarget()
         {
-            MissileFire wm = WeaponManager();
+            MissileFire wm = vessel.FindPartModuleImplementing<MissileFire>();
             if (wm == null || wm.designatedGPSCoords == Vector3d.zero) return;
             groundStabilized = false;
             AimAt(wm.designatedGPSCoords.GetWorldSurfacePostion(vessel.mainBody));

@@ -1,6 +1,8 @@
 // Stand-in for BDArmory's weapons (BDArmory.Weapons, BDArmory.Weapons.Missiles), a small working
 // replacement written from what the plug-in calls: weapon kinds by short name, a gun that uses
 // its ammunition, and missiles with their guidance, count of unfired ones and tweakable fields.
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace BDArmory.Weapons
@@ -59,20 +61,17 @@ namespace BDArmory.Weapons.Missiles
         public override string GetSubLabel() { return string.Empty; }
 
         /// <summary>The unfired missiles of this kind on the vessel.</summary>
-        public int missilecount
+        public int missilecount { get { return vessel == null ? 0 : Unfired(vessel, GetShortName()).Count(); } }
+
+        /// <summary>The vessel's unfired missiles of the kind <paramref name="shortName"/>, in part order.</summary>
+        internal static IEnumerable<MissileBase> Unfired(Vessel v, string shortName)
         {
-            get
-            {
-                int n = 0;
-                if (vessel == null) return 0;
-                foreach (Part p in vessel.parts)
-                    foreach (PartModule m in p.Modules)
-                    {
-                        MissileBase mb = m as MissileBase;
-                        if (mb != null && !mb.HasFired && mb.GetShortName() == GetShortName()) n++;
-                    }
-                return n;
-            }
+            foreach (Part p in v.parts)
+                foreach (PartModule m in p.Modules)
+                {
+                    MissileBase mb = m as MissileBase;
+                    if (mb != null && !mb.HasFired && mb.GetShortName() == shortName) yield return mb;
+                }
         }
     }
 

@@ -66,6 +66,17 @@ public class Vessel : MonoBehaviour
     public double altitude { get { return CoM.y; } }
     public double srfSpeed { get { return srf_velocity.magnitude; } }
 
+    /// <summary>The first module of type T on any of the vessel's parts, or null.</summary>
+    public T FindPartModuleImplementing<T>() where T : class
+    {
+        foreach (Part p in parts)
+        {
+            T m = p.FindModuleImplementing<T>();
+            if (m != null) return m;
+        }
+        return null;
+    }
+
     /// <summary>Stand-in only: levels the vessel on a heading (degrees clockwise from north).</summary>
     public void SetHeading(float heading)
     {
