@@ -401,7 +401,7 @@ namespace BDArmoryCommandRPM
             {
                 float a0 = Mathf.Deg2Rad * (i * 15f);
                 float a1 = Mathf.Deg2Rad * ((i + 1) * 15f);
-                ctx.Line(c + new Vector2(Mathf.Cos(a0), Mathf.Sin(a0)) * r, c + new Vector2(Mathf.Cos(a1), Mathf.Sin(a1)) * r, ctx.cReticle);
+                ctx.Line(c + new Vector2(Mathf.Cos(a0), -Mathf.Sin(a0)) * r, c + new Vector2(Mathf.Cos(a1), -Mathf.Sin(a1)) * r, ctx.cReticle);
             }
             // horizon bar rotated by the own-ship roll and offset by the pitch
             Vector3 local = refT.InverseTransformDirection(up);
@@ -415,7 +415,7 @@ namespace BDArmoryCommandRPM
             ctx.Line(c + offset - down * r * 1.2f, c + offset + down * r * 1.2f, ctx.cReticle);
             // fixed own-ship symbol: a bar with a downward stem
             ctx.Line(c + new Vector2(-r * 0.35f, 0f), c + new Vector2(r * 0.35f, 0f), ctx.cOwnship);
-            ctx.Line(c, c + new Vector2(0f, -r * 0.2f), ctx.cOwnship);
+            ctx.Line(c, c + new Vector2(0f, r * 0.2f), ctx.cOwnship);
             // pointer toward the TGP aim point
             Vector2 rel = MFDContext.RelativeHorizontal(own, tgp.targetPointPosition);
             // The pointer is skipped when the horizontal offset is within 1 unit, where its

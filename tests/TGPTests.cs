@@ -18,6 +18,10 @@ namespace Tests
             Assert.StartsWith("TGP 1/1  OFF", r.Screen[1]);
             r.Do("click buttonR1", "frames 1");
             Assert.Equal("TGP 1/1  1.0X                       SLEW", r.Screen[1]);
+            // the attitude dial, centre (86, 493) and radius 48 on the 640 px screen: the arc's top
+            // above it, the own-ship bar's stem pointing down
+            Assert.True(Screens.DrawnNear(r, 86f, 445f, "FFFFFFFF", 3f));
+            Assert.True(Screens.DrawnNear(r, 86f, 502f, "00FF00FF", 3f));
 
             // held Left: the view swings west until the key is let go
             float x0 = Pod(r).targetPointPosition.x;
