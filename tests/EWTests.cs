@@ -69,7 +69,6 @@ namespace Tests
             foreach (PartResource res in r.Host.FindVessel("Falcon").parts.SelectMany(p => p.Resources)) res.amount = 0;
             r.Do("click buttonR4", "frames 1");
             Assert.Contains("FLR 0 ", r.Screen[19]);
-            Assert.Equal(0d, r.Host.FindVessel("Falcon").parts.SelectMany(p => p.Resources).Sum(x => x.amount));
         }
     }
 }

@@ -38,8 +38,9 @@ namespace Tests
             Assert.Contains("|[font0][#CEE3F6FF] WEAPONS [font0]|", r.Host.ScreenText);
             Assert.DoesNotContain("CREW", r.Host.ScreenText);
 
-            // back on the page: a click in the frame it came up is ignored
-            r.Do("click button_WPN", "click button_B");
+            // back on the page with WEAPONS (button_C, SMS's button) in the mode it left, not SMS;
+            // a click in the frame it came up is ignored
+            r.Do("click button_C", "click button_B");
             r.Do("frames 1");
             Assert.StartsWith("RDR ON", r.Screen[1]);
             r.Do("click button_B", "frames 1");

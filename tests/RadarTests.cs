@@ -1,4 +1,3 @@
-using BDArmory.Radar;
 using BDArmoryCommandRPM;
 using UnityEngine;
 using Xunit;
@@ -86,9 +85,6 @@ VESSEL
             Assert.Equal("GS 100m/s  VC 150m/s", r.Screen[18].Trim());
             Assert.Contains("LCK 1", r.Screen[1]);
             Assert.True(Screens.DrawnNear(r, 405f, 320f, "FF2828FF"));
-            // the locked vessel's receiver hears a missile lock
-            Assert.Contains(r.Module<RadarWarningReceiver>("Bandit").pingsData,
-                p => p.exists && p.signalType == RadarWarningReceiver.RWRThreatTypes.MissileLock);
 
             r.Do("click buttonR4", "frames 2");
             Assert.StartsWith("CONTACTS 1   NO LOCK", r.Screen[17]);

@@ -31,8 +31,8 @@ namespace BDArmory.Targeting
     {
         public Vessel Vessel { get { return GetComponent<Vessel>(); } }
 
-        /// <summary>A vessel that carries a missile module is a missile.</summary>
-        public bool isMissile { get { return Vessel.FindPartModuleImplementing<MissileBase>() != null; } }
+        /// <summary>A missile in flight: a vessel that carries a missile module and no weapon manager.</summary>
+        public bool isMissile { get { return Vessel.FindPartModuleImplementing<MissileBase>() != null && Vessel.FindPartModuleImplementing<MissileFire>() == null; } }
 
         public static TargetInfo For(Vessel v)
         {
