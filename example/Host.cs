@@ -97,7 +97,6 @@ namespace Example
                 GameObject pgo = new GameObject(pn.GetValue("name") ?? "part");
                 pgo.transform.parent = go.transform;
                 Part part = pgo.AddComponent<Part>();
-                part.partName = pgo.name;
                 part.vessel = v;
                 v.parts.Add(part);
                 foreach (ConfigNode mn in pn.GetNodes("MODULE"))
@@ -109,7 +108,7 @@ namespace Example
                 }
                 foreach (ConfigNode rn in pn.GetNodes("RESOURCE"))
                 {
-                    PartResource r = new PartResource { part = part };
+                    PartResource r = new PartResource();
                     foreach (ConfigNode.Value kv in rn.values) SetMember(r, kv.name == "name" ? "resourceName" : kv.name, kv.value);
                     part.Resources.Add(r);
                 }

@@ -28,7 +28,6 @@ namespace BDArmory.Control
         }
 
         public bool IsFriendly(BDTeam other) { return other != null && other.Name == Name; }
-        public override string ToString() { return Name; }
     }
 
     public class BDModulePilotAI : PartModule

@@ -52,7 +52,6 @@ namespace BDArmory.Radar
 
     public struct IRSTDisplayData
     {
-        public Vessel vessel;
         public TargetSignatureData targetData;
     }
 
@@ -186,7 +185,7 @@ namespace BDArmory.Radar
                 if (radarSeen.TryGetValue(v, out frame) && frame == Time.frameCount)
                     displayedTargets.Add(new RadarDisplayData { vessel = v, targetData = new TargetSignatureData(v) });
                 if (irSeen.TryGetValue(v, out frame) && frame == Time.frameCount)
-                    displayedIRTargets.Add(new IRSTDisplayData { vessel = v, targetData = new TargetSignatureData(v) });
+                    displayedIRTargets.Add(new IRSTDisplayData { targetData = new TargetSignatureData(v) });
             }
             locks.RemoveAll(v => displayedTargets.FindIndex(d => d.vessel == v) < 0);
             RefreshLocks();

@@ -16,13 +16,11 @@ namespace BDArmory.Targeting
     {
         public Vector3d gpsCoordinates; // latitude, longitude, altitude
         public string name;
-        public Vessel gpsVessel;
 
         public GPSTargetInfo(Vector3d coords, string name, Vessel vessel)
         {
             gpsCoordinates = coords;
             this.name = name;
-            gpsVessel = vessel;
         }
     }
 

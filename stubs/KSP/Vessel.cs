@@ -30,7 +30,6 @@ public struct Vector3d
 /// <summary>The flat world's body: latitude along +z, longitude along +x, altitude along +y.</summary>
 public class CelestialBody : MonoBehaviour
 {
-    public string bodyName = "Kerbin";
     public double Radius = 600000.0;
     private double MetresPerDegree { get { return Radius * Math.PI / 180.0; } }
 
@@ -94,14 +93,12 @@ public class PartResource
     public string resourceName;
     public double amount;
     public double maxAmount;
-    public Part part;
 }
 
 public class PartResourceList : List<PartResource> { }
 
 public class Part : MonoBehaviour
 {
-    public string partName;
     public Vessel vessel;
     public readonly PartModuleList Modules = new PartModuleList();
     public readonly PartResourceList Resources = new PartResourceList();

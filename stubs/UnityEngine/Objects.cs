@@ -117,7 +117,6 @@ namespace UnityEngine
         public Vector3 forward { get { return rotation * Vector3.forward; } }
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * p; }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformPoint(Vector3 p) { return Quaternion.Inverse(rotation) * (p - position); }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
     }
@@ -130,8 +129,7 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal readonly IEnumerator routine;
-        internal readonly MonoBehaviour owner;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
+        internal Coroutine(IEnumerator routine) { this.routine = routine; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -141,7 +139,7 @@ namespace UnityEngine
         // Runs the routine up to its first yield now, then one step a frame (EngineLoop.Step).
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            Coroutine c = new Coroutine(this, routine);
+            Coroutine c = new Coroutine(routine);
             if (routine.MoveNext()) EngineLoop.coroutines.Add(c);
             return c;
         }
