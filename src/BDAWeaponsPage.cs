@@ -302,8 +302,6 @@ namespace BDArmoryCommandRPM
         // Switches the monitor to the configured exit page.
         private void ExitToMenu()
         {
-            // The mode is deactivated even when the exit page cannot be found.
-            modes[current].OnDeactivate();
             if (fPages == null || internalProp == null) return;
             for (int i = 0; i < internalProp.internalModules.Count; i++)
             {
@@ -316,6 +314,8 @@ namespace BDArmoryCommandRPM
                     // Only the first monitor on the prop is searched. If no page name matches, a
                     // warning is logged and the search stops.
                     if (pages[p].name != exitPage) continue;
+                    // The mode is deactivated only when the exit page is found; else it keeps running.
+                    modes[current].OnDeactivate();
                     rpm.PageButtonClick(pages[p]);
                     return;
                 }

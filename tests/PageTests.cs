@@ -63,6 +63,17 @@ namespace Tests
             Assert.EndsWith("|   EXIT    ", r.Screen[19]);
             r.Do("click buttonR7", "frames 1");
             Assert.Equal("pALCORSTBY40x20", r.Host.Monitor.ActivePage.name);
+
+            // an exit page that no page matches: the page stays up and its mode keeps running,
+            // here the TGP's slew while Right is held
+            r = new Run(prop: cfg => cfg.Replace("modeSlots = RADAR,EW,SMS,TGP,SYS,SMS/TGP,EXIT",
+                "modeSlots = RADAR,EW,SMS,TGP\nexitFunctionSlot = 6\nexitPage = NOWHERE"));
+            r.Do("camera IVA", "frames 2", "click button_D", "click buttonR1", "keydown 5", "frames 10", "press buttonR7");
+            Assert.Contains("[BDArmoryCommandRPM] Exit page 'NOWHERE' not found", r.Log);
+            float x = r.Module<BDArmory.Targeting.ModuleTargetingCamera>("Falcon").targetPointPosition.x;
+            r.Do("frames 10");
+            Assert.Equal("pALCORBDA40x20", r.Host.Monitor.ActivePage.name);
+            Assert.True(r.Module<BDArmory.Targeting.ModuleTargetingCamera>("Falcon").targetPointPosition.x > x + 100f);
         }
     }
 }
