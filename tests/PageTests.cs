@@ -70,10 +70,10 @@ namespace Tests
                 "modeSlots = RADAR,EW,SMS,TGP\nexitFunctionSlot = 6\nexitPage = NOWHERE"));
             r.Do("camera IVA", "frames 2", "click button_D", "click buttonR1", "keydown 5", "frames 10", "press buttonR7");
             Assert.Contains("[BDArmoryCommandRPM] Exit page 'NOWHERE' not found", r.Log);
-            float x = r.Module<BDArmory.Targeting.ModuleTargetingCamera>("Falcon").targetPointPosition.x;
+            float x = TGPTests.Pod(r).targetPointPosition.x;
             r.Do("frames 10");
             Assert.Equal("pALCORBDA40x20", r.Host.Monitor.ActivePage.name);
-            Assert.True(r.Module<BDArmory.Targeting.ModuleTargetingCamera>("Falcon").targetPointPosition.x > x + 100f);
+            Assert.True(TGPTests.Pod(r).targetPointPosition.x > x + 100f);
         }
     }
 }

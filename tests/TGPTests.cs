@@ -8,7 +8,7 @@ namespace Tests
     {
         private const string Lit = "[#77FF77FF]";
 
-        private static ModuleTargetingCamera Pod(Run r) { return r.Module<ModuleTargetingCamera>("Falcon"); }
+        internal static ModuleTargetingCamera Pod(Run r) { return r.Module<ModuleTargetingCamera>("Falcon"); }
 
         [Fact]
         public void PowerSlewLockTogglesZoomAndFeed()
