@@ -76,7 +76,7 @@ namespace BDArmoryCommandRPM
         private const int SlotExit = -2;
         private const int SlotEmpty = -1;
         private const int SlotNext = -3;
-        private const int SoftkeyCount = 7;
+        private const int SoftkeyCount = BDAMode.MaxSoftkeys;
 
         private static readonly FieldInfo fPages = typeof(JSI.RasterPropMonitor).GetField("pages", BindingFlags.NonPublic | BindingFlags.Instance);
 

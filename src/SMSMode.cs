@@ -114,7 +114,7 @@ namespace BDArmoryCommandRPM
         /// </summary>
         private void CycleEngageMode(MissileFire wm)
         {
-            engageMode = (engageMode + 1) % 4;
+            engageMode = (engageMode + 1) % engageNames.Length;
             bool a = engageMode == 0 || engageMode == 1;
             bool s = engageMode == 0 || engageMode == 2;
             bool m = engageMode == 0 || engageMode == 3;

@@ -184,7 +184,7 @@ namespace BDArmoryCommandRPM
         public override void GetSoftkeys(string[] labels, bool[] active)
         {
             var wm = ctx.GetWM();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < shortNames.Length; i++)
             {
                 int total, on;
                 Status(i, wm, out total, out on);
