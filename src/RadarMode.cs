@@ -284,11 +284,11 @@ namespace BDArmoryCommandRPM
                 ? "NO RDR"
                 : enabled > 0 ? "ON " + enabled + "/" + total
                     : "OFF " + total;
-            string range = (sonar ? "SNR " : "RDR ") + status + "  " +
+            string header = (sonar ? "SNR " : "RDR ") + status + "  " +
                 "RNG " + MFDContext.Dist(CurrentRange) + "  " +
                 "LCK " + activeLocks;
             lines[top] = (enabled > 0 ? ctx.tText : ctx.tWarning) +
-                MFDContext.FitEsc(range, w);
+                MFDContext.FitEsc(header, w);
 
             string arm = (wm.guardMode ? "GRD " : "    ") +
                          (wm.isArmed ? "ARM" : "SAFE");
@@ -337,8 +337,7 @@ namespace BDArmoryCommandRPM
                     // This is the negated relative velocity along the line of sight, so it is
                     // positive while closing. A target approaching at 100 m/s shows VC 100.
                     float closing = -Vector3.Dot(
-                        (Vector3)
-                        (v.srf_velocity - own.srf_velocity), los);
+                        v.srf_velocity - own.srf_velocity, los);
                     lines[show + 2] = ctx.tHighlight +
                         MFDContext.FitEsc("GS " +
                             v.srfSpeed.ToString("0") + "m/s  VC " +

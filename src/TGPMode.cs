@@ -409,10 +409,10 @@ namespace BDArmoryCommandRPM
             // Clamp keeps float drift outside [-1,1] from turning Asin into NaN. Pitch is within
             // ±90°.
             float pitch = Mathf.Asin(Mathf.Clamp(Vector3.Dot(refT.up, up), -1f, 1f));
-            Vector2 down = new Vector2(Mathf.Cos(roll), -Mathf.Sin(roll));
+            Vector2 horizon = new Vector2(Mathf.Cos(roll), -Mathf.Sin(roll));
             // Pitch is scaled so ±90° moves the bar a full radius, e.g. 45° moves it by 0.5r.
             Vector2 offset = new Vector2(Mathf.Sin(roll), Mathf.Cos(roll)) * (pitch / (Mathf.PI * 0.5f)) * r;
-            ctx.Line(c + offset - down * r * 1.2f, c + offset + down * r * 1.2f, ctx.cReticle);
+            ctx.Line(c + offset - horizon * r * 1.2f, c + offset + horizon * r * 1.2f, ctx.cReticle);
             // fixed own-ship symbol: a bar with a downward stem
             ctx.Line(c + new Vector2(-r * 0.35f, 0f), c + new Vector2(r * 0.35f, 0f), ctx.cOwnship);
             ctx.Line(c, c + new Vector2(0f, r * 0.2f), ctx.cOwnship);
